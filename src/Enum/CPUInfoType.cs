@@ -1,0 +1,13 @@
+namespace MIRIVO.Bg.PerformanceControl.Model.Enum
+{
+    /// <summary>
+    /// Identifies which implementation backs the CPU information interface.
+    /// </summary>
+    public enum CpuInfoType
+    {
+        Xtu,
+        Wmi,
+        Dummy,
+        MSR,
+    }
+}
