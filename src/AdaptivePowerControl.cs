@@ -3,7 +3,6 @@ using MIRIVO.Bg.PerformanceControl.Model.Enum;
 using MIRIVO.Bg.PerformanceControl.Model.Struct;
 using MIRIVO.Cross.CommonLib.AppData;
 using MIRIVO.Cross.CommonLib.Device;
-using MIRIVO.Cross.CommonLib.SysInfoHsaClient.Model.Magni;
 using MIRIVO.Cross.CommonLib.SysInfoHsaClient.Wmi;
 using MIRIVO.Cross.Logging;
 using MIRIVO.Cross.PerformanceControl;

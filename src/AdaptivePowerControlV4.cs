@@ -6,15 +6,12 @@ using System.Threading;
 using Newtonsoft.Json;
 using MIRIVO.Cross.CommonLib;
 using MIRIVO.Cross.CommonLib.AppData;
-using MIRIVO.Cross.CommonLib.System;
 using MIRIVO.Cross.CommonLib.Device;
-using MIRIVO.Cross.CommonLib.Utility;
 using MIRIVO.Cross.Logging;
 using MIRIVO.Cross.PerformanceControl;
 
 using MIRIVO.Bg.PerformanceControl.Model.Enum;
 using MIRIVO.Bg.PerformanceControl.Model.Struct;
-using static MIRIVO.Bg.PerformanceControl.Model.Struct.CPUInform;
 
 namespace MIRIVO.Bg.PerformanceControl.Model
 {

@@ -7,7 +7,9 @@ using MIRIVO.Bg.PerformanceControl.Model.CpuInfo;
 using MIRIVO.Bg.PerformanceControl.Model.Enum;
 using MIRIVO.Cross.CommonLib;
 using MIRIVO.Cross.CommonLib.AppData;
+using AppData = MIRIVO.Cross.CommonLib.AppData;
 using MIRIVO.Cross.CommonLib.Device;
+using Device = MIRIVO.Cross.CommonLib.Device;
 using MIRIVO.Cross.CommonLib.SysInfoHsaClient.Wmi;
 using Ixvevo.Bridge.Client.Exceptions;
 using Ixvevo.Bridge.Client.SDKs.AppIntelXTUSDK;
@@ -105,6 +107,8 @@ namespace MIRIVO.Bg.PerformanceControl.Model
         /// </summary>
         public void InitCpuInfoFunctions()
         {
+            IntelXtuInit();
+
             if (_platform == Device.Platform.Cherry
                 || _platform == Device.Platform.CherryRefresh
                 || _platform == Device.Platform.KetteRefreshG9
@@ -169,6 +173,29 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
         }
 
+        /// <summary>
+        /// Initialises XTU when its service runs; IntelXtuTune waits for this.
+        /// </summary>
+        private void IntelXtuInit()
+        {
+            if (IsIntelXtuInit || !CheckXtuOcServiceStatusRunning())
+            {
+                return;
+            }
+
+            try
+            {
+                XtuInitCount++;
+                var init = Task.Run(async () => await IntelXTUHelper.InitializeAsync());
+                IsIntelXtuInit = init.Result == IntelXTUInitSucess;
+                BgLoggingHelper.Log($"IntelXtuInit(), count = {XtuInitCount}, IsIntelXtuInit = {IsIntelXtuInit}", LoggingLevel.Info);
+            }
+            catch (Exception ex)
+            {
+                BgLoggingHelper.Log($"IntelXtuInit(), Error = {ex}", LoggingLevel.Error);
+            }
+        }
+
         private void IntelXtuReInit()
         {
             // Clearing the flag makes IntelXtuTune callers wait again until initialisation is
@@ -191,9 +218,8 @@ namespace MIRIVO.Bg.PerformanceControl.Model
             {
                 try
                 {
-                    // This loop has no timeout, and only the reinitialisation path in this file
-                    // writes IsIntelXtuInit, setting it to false. The caller stays blocked in
-                    // task.Wait() until some other code marks the service initialised.
+                    // This loop has no timeout. The caller stays blocked in task.Wait() until
+                    // IntelXtuInit marks the service initialised.
                     while (!IsIntelXtuInit)
                     {
                         await Task.Delay(PowerContext.Settings.IntervalAlgoShort);

@@ -5,8 +5,8 @@ using MIRIVO.Cross.Logging;
 using MIRIVO.Cross.CommonLib;
 using MIRIVO.Cross.CommonLib.SysInfoHsaClient.Wmi;
 
-using Hp.Bridge.Client.Exceptions;
-using Hp.Bridge.Client.SDKs.AppHomeInfoSDK;
+using Ixvevo.Bridge.Client.Exceptions;
+using Ixvevo.Bridge.Client.SDKs.AppHomeInfoSDK;
 
 using static MIRIVO.Bg.PerformanceControl.Model.Const.MirivoHsaConsts;
 using static MIRIVO.Cross.CommonLib.CrossModulesObserver;

@@ -6,6 +6,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model.Enum
     public enum CpuInfoType
     {
         Xtu,
+        XTU = Xtu,
         Wmi,
         Dummy,
         MSR,

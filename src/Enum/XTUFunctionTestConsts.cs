@@ -36,5 +36,9 @@ namespace MIRIVO.Bg.PerformanceControl.Model.Enum
         TGPOnOnly = 1,
         PPABOnOnly = 2,
         GpuLock = 3,
+        Default,
+        CurrentSettings,
+        Idle,
+        TGPandPPABOn,
     }
 }
