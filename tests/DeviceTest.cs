@@ -44,7 +44,12 @@ namespace MIRIVO.Bg.PerformanceControl.Tests
             Console.SetOut(_syncLog);
         }
 
-        protected void WriteDevice() => File.WriteAllText(_devicePath, Device.ToString());
+        /// <summary> Replaces the file in one step, so that a running loop never reads half of it. </summary>
+        protected void WriteDevice()
+        {
+            File.WriteAllText(_devicePath + ".new", Device.ToString());
+            File.Replace(_devicePath + ".new", _devicePath, null);
+        }
 
         protected void Set(string section, string key, JToken value)
         {
@@ -60,6 +65,19 @@ namespace MIRIVO.Bg.PerformanceControl.Tests
         }
 
         protected int Count(string text) => (Log.Length - Log.Replace(text, "").Length) / text.Length;
+
+        /// <summary> The storage file, or null while the loop is rewriting it. </summary>
+        protected static PerformanceControlStorageDataHelper.Information Stored()
+        {
+            try
+            {
+                return PerformanceControlStorageDataHelper.StorageInfo;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
 
         protected static byte[] Bios(int type) => new WmiFunctions().BiosWmiCmd_Get(131080, type, null, 0, 128).Result;
 
@@ -77,10 +95,12 @@ namespace MIRIVO.Bg.PerformanceControl.Tests
         }
 
         /// <summary>
-        /// Starts the algorithm of the device's board as Program joins them, with a fast loop.
+        /// Starts the algorithm of the device's board as Program joins them, with a fast loop, and
+        /// stops the one started before.
         /// </summary>
         protected PowerControlBase Start(Action<PowerSettings> tune = null)
         {
+            _started.ForEach(started => started.Stop());
             WriteDevice();
             Platform platform = GetPlatformHelper.SsidToPlatform(GetDeviceFeatureHelper.Ssid);
             PowerControlBase powerControl = PowerControlFactory.Get(platform);

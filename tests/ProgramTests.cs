@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 
 using MIRIVO.Bg.PerformanceControl.Model.Struct;
-using MIRIVO.Cross.CommonLib.AppData;
 using MIRIVO.Cross.PerformanceControl;
 using MsrAccess;
 
@@ -35,13 +34,11 @@ namespace MIRIVO.Bg.PerformanceControl.Tests
 
             Send("{\"Mode\":\"Cool\",\"Default\":{\"PL1\":99},\"Cool\":{\"IsAuto\":false,\"SliderValue\":2}}");
             WaitFor(() => Log.Contains("SetSkinTemperature->44"));
-            var stored = PerformanceControlStorageDataHelper.StorageInfo;
-            Assert.Equal(PerformanceMode.Cool, stored.Mode);
-            Assert.Equal(2, stored.Cool.SliderValue);
-            Assert.Equal(35m, stored.Default.PL1);
+            WaitFor(() => Stored() is var stored && stored?.Mode == PerformanceMode.Cool
+                && stored.Cool.SliderValue == 2 && stored.Default.PL1 == 35m);
             Assert.Equal(new byte[] { 255, 2 }, Bios(0x1A));
             WaitFor(() => Bios(33)[1] == 0 && Bios(33)[2] == 1); // Cool: TGPandPPABOff
-            WaitFor(() => PerformanceControlStorageDataHelper.StorageInfo.Cool.PL1 == 35m);
+            WaitFor(() => Stored()?.Cool.PL1 == 35m);
             StopProgram();
 
             MsrDriver.Write(0x610, 0x80A0); // 20 W after the restart
