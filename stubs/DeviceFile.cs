@@ -18,18 +18,18 @@ namespace Stubs
         private static readonly Dictionary<string, JToken> Written = new Dictionary<string, JToken>();
         private static string _writtenPath;
 
-        private static string CurrentPath
+        /// <summary>
+        /// The device file's path; the values written for another file are dropped.
+        /// </summary>
+        private static string DevicePath()
         {
-            get
+            string path = Environment.GetEnvironmentVariable(PathVariable);
+            if (path != _writtenPath)
             {
-                string path = Environment.GetEnvironmentVariable(PathVariable);
-                if (path != _writtenPath)
-                {
-                    Written.Clear();
-                    _writtenPath = path;
-                }
-                return path;
+                Written.Clear();
+                _writtenPath = path;
             }
+            return path;
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace Stubs
         {
             lock (Written)
             {
-                string path = CurrentPath;
+                string path = DevicePath();
                 if (Written.TryGetValue(section + "/" + key, out JToken written))
                 {
                     return written;
@@ -53,7 +53,7 @@ namespace Stubs
         {
             lock (Written)
             {
-                string path = CurrentPath;
+                DevicePath();
                 Written[section + "/" + key] = value;
             }
         }
