@@ -354,6 +354,10 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                     {
                         DebugLog("check and set gpu command");
 
+                        // The IR sensor sends its own GPU commands into currentGpuStatus; when it
+                        // has, the mode's command is sent again.
+                        if (lastGpuStatus != currentGpuStatus) { lastGpuStatus = null; }
+
                         switch (StorageInfoInstance.Mode)
                         {
                             case PerformanceMode.DEFAULT:

@@ -453,8 +453,8 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
                 getFanNumber.Wait();
                 var result = getFanNumber.Result;
-                // An empty or null reply is only left unlogged. The counter below is still cleared
-                // because the call returned without throwing.
+                // An empty or null reply is not a success: it is left unlogged and the counter
+                // below is kept, so the next heartbeat or resume queries again.
                 if (result != null && result.Length != 0)
                 {
                     BgLoggingHelper.Log($"Number of fan = {result[0]}", LoggingLevel.Info);
@@ -462,10 +462,9 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
                 lock (_threadAliveCounterLock)
                 {
-                    // After the first query that does not throw, the counter stays 0, so every
-                    // later heartbeat and resume skips the query. Nothing shown here sets it back
-                    // to 1.
-                    _threadAliveCounter = 0; //set this variable to 0 if get number of fan success
+                    // After a query that answers, the counter stays 0, so later heartbeats and
+                    // resumes skip the query until the monitor loop's next pass raises it.
+                    if (result != null && result.Length != 0) { _threadAliveCounter = 0; } //set this variable to 0 if get number of fan success
                 }
 
             }
@@ -813,13 +812,13 @@ namespace MIRIVO.Bg.PerformanceControl.Model
             {
                 BgLoggingHelper.Log("PowerControlBase.Stop", LoggingLevel.Debug);
 
-                // The fields are not cleared after disposal, so a later Resume would call Start on
-                // the disposed timer instead of creating a new one.
+                // The timer is cleared after disposal, so a later Resume creates a new one.
                 if (_timerHeartbeat != null)
                 {
                     _timerHeartbeat.Stop();
                     _timerHeartbeat.Elapsed -= OnTimedEventHearbeat;
                     _timerHeartbeat.Dispose();
+                    _timerHeartbeat = null;
                 }
                 
                 // Thread.Abort raises ThreadAbortException inside MonitorThread, which needs to

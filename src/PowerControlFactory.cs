@@ -19,12 +19,12 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
         public static PowerControlBase Get(Platform platform)
         {
-            // The map is reloaded on every call, so edits to the JSON take effect on the next Get;
-            // a loader exception here is not caught below.
-            AlgorithmMap = JsonHelper.JsonLoader<Dictionary<Platform, Type>>(
-                PlatformSettingsJsonFilePrefix + ".PerformanceControlAlgorithm.json");
             try
             {
+                // The map is reloaded on every call, so edits to the JSON take effect on the next
+                // Get; a loader exception is caught below.
+                AlgorithmMap = JsonHelper.JsonLoader<Dictionary<Platform, Type>>(
+                    PlatformSettingsJsonFilePrefix + ".PerformanceControlAlgorithm.json");
                 if (AlgorithmMap.ContainsKey(platform))
                 {
                     BgLoggingHelper.Log($"Platform: {platform} -> {AlgorithmMap[platform].ToString()}", LoggingLevel.Info);

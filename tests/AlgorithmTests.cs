@@ -44,13 +44,17 @@ namespace MIRIVO.Bg.PerformanceControl.Tests
         }
 
         [Fact]
-        public void V1CutsPL1WhenTheSkinIsHotAndLocksTheGpuFirstInQuiet()
+        public void V1CutsPL1WhenTheSkinIsHotRestoresTheGpuWhenItCoolsAndLocksTheGpuFirstInQuiet()
         {
             Set("bios", "35", new JArray(50));
             Start();
             WaitFor(() => MsrPL1 == 30m);
             Assert.Equal(new byte[] { 0, 0, 1, 0 }, Bios(33)); // TGPandPPABOff
 
+            Set("bios", "35", new JArray(30));
+            WaitFor(() => Bios(33).SequenceEqual(new byte[] { 0, 1, 1, 0 })); // Default: PPABOnOnly again
+
+            Set("bios", "35", new JArray(50));
             Set("msr", "packagePower", 10);
             Storage("{\"Mode\":\"Quiet\"}");
             Start();
