@@ -46,7 +46,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                 // continues anyway.
                 if (!_cpuInfoFunctions.SanityCheck())
                 {
-                    Thread.Sleep((int)PowerContext.Settings.IntervalAlgoShort);
+                    Thread.Sleep(PowerContext.Settings.IntervalAlgoShort);
                 }
 
                 GetNumOfFan();
@@ -87,7 +87,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                     // the 30-sample window, and 10 when the average is below 80; otherwise
                     // Settings.Increase is used. For example, PL1 40 with an average of 70 gives
                     // 50 before clamping.
-                    if (tempAverage > (double)(PowerContext.Settings.CpuIncreaseCriteriaTemperature) || context.Past30secThrottlingCount > 0)
+                    if (tempAverage > PowerContext.Settings.CpuIncreaseCriteriaTemperature || context.Past30secThrottlingCount > 0)
                     {
                         incValue = 1M;
                     }
@@ -110,13 +110,13 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                     // decrease.
                     if (gpuUsage > GpuUsageThreshold
                         && batLifePercentage < BatteryLifeThreshold
-                        && nextPL1 > (decimal)(PowerContext.Settings.NbBatteryDrainPL1))
+                        && nextPL1 > PowerContext.Settings.NbBatteryDrainPL1)
                     {
                         nextPL1 = context.CpuPL1 - 1;
                     }
-                    else if (nextPL1 > (decimal)(PowerContext.Settings.NbPL1UpperBound))    // avoid to boost far from PL1
+                    else if (nextPL1 > PowerContext.Settings.NbPL1UpperBound)    // avoid to boost far from PL1
                     {
-                        nextPL1 = (decimal)(PowerContext.Settings.NbPL1UpperBound);
+                        nextPL1 = PowerContext.Settings.NbPL1UpperBound;
                     }
 
                     // The gaming check may itself tune PL1 to the cap and return false; in that
@@ -220,14 +220,14 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                 // BufferCount3s has refilled to the window length. Resetting it below means a
                 // further decrease needs that many fresh samples. With a length of 3, at most one
                 // decrease happens every 3 passes.
-                if ((context.Past3secThrottlingCount >= (int)PowerContext.Settings.ThrottlingDecreaseRecorderLength)
-                    && context.BufferCount3s == (int)PowerContext.Settings.ThrottlingDecreaseRecorderLength)
+                if ((context.Past3secThrottlingCount >= PowerContext.Settings.ThrottlingDecreaseRecorderLength)
+                    && context.BufferCount3s == PowerContext.Settings.ThrottlingDecreaseRecorderLength)
                 {
                     decimal nextPL1 = context.CpuPL1 - (PowerContext.Settings.Decrease);
                     int lowerBoundPL1 = (int)PowerContext.Settings.NbPL1LowerBound;
 
                     // The lower bound is truncated to int before clamping.
-                    if (nextPL1 < (decimal)lowerBoundPL1)
+                    if (nextPL1 < lowerBoundPL1)
                     {
                         nextPL1 = lowerBoundPL1;
                     }
@@ -269,14 +269,14 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                     context.ThrottlingList30.RemoveAt(0);
                 }
 
-                if (context.ThrottlingList3.Count > (int)PowerContext.Settings.ThrottlingDecreaseRecorderLength)
+                if (context.ThrottlingList3.Count > PowerContext.Settings.ThrottlingDecreaseRecorderLength)
                 {
                     context.ThrottlingList3.RemoveAt(0);
                 }
 
                 // BufferCount3s stops at the window length, which ProcessThrottlingList3s requires
                 // it to equal.
-                if (context.BufferCount3s < (int)PowerContext.Settings.ThrottlingDecreaseRecorderLength)
+                if (context.BufferCount3s < PowerContext.Settings.ThrottlingDecreaseRecorderLength)
                 {
                     context.BufferCount3s++;
                 }
@@ -406,7 +406,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                         {
                             // If the gaming criteria capped PL1, the cap is stored rather than the
                             // reading taken before it.
-                            lastValuePL1 = (decimal)(PowerContext.Settings.NvidiaHeroMaxQPL1);
+                            lastValuePL1 = PowerContext.Settings.NvidiaHeroMaxQPL1;
                         }
 
                         DebugLog(string.Format("AlgoPowerControlDynamic(), save to storage (key: {0},{1}), lastValuePL1 = {2}",
@@ -424,7 +424,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                             ProcessThrottlingNo(ref CurrentContext);
 
                             // Reset sleep
-                            nextSleepSec = (int)PowerContext.Settings.IntervalAlgoShort;
+                            nextSleepSec = PowerContext.Settings.IntervalAlgoShort;
 
                             break;
 
@@ -432,7 +432,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                             ProcessThrottlingYes(ref CurrentContext);
 
                             // Reset sleep
-                            nextSleepSec = (int)PowerContext.Settings.IntervalAlgoShort;
+                            nextSleepSec = PowerContext.Settings.IntervalAlgoShort;
 
                             break;
                     }
@@ -444,7 +444,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
                     if (!CheckIsPassGamingModeCriteria(ref CurrentContext, lastValuePL1))
                     {
-                        lastValuePL1 = (decimal)(PowerContext.Settings.NvidiaHeroMaxQPL1);
+                        lastValuePL1 = PowerContext.Settings.NvidiaHeroMaxQPL1;
                     }
 
                     DebugLog(string.Format("AlgoPowerControlDynamic(), save to storage (key: {0},{1}), lastValuePL1 = {2}",
@@ -476,9 +476,9 @@ namespace MIRIVO.Bg.PerformanceControl.Model
             try
             {
                 if (context.GpuUsage > PowerContext.Settings.NvidiaHeroMaxQGpuUsageThreshold
-                     && isGamingMode && pl1 > (decimal)PowerContext.Settings.NvidiaHeroMaxQPL1)
+                     && isGamingMode && pl1 > PowerContext.Settings.NvidiaHeroMaxQPL1)
                 {
-                    pl1 = (decimal)PowerContext.Settings.NvidiaHeroMaxQPL1;
+                    pl1 = PowerContext.Settings.NvidiaHeroMaxQPL1;
 
                     DebugLog(string.Format("GamingModeCriteria NOT pass! Set PL1 to {0}", pl1));
                     _cpuInfoFunctions.TunePL1(pl1);
@@ -823,7 +823,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
             {
                 BgLoggingHelper.Log(string.Format("Enter SetPL1DefaultValue(), isPerformanceMode = {0}", isDynamicPl1), LoggingLevel.Dbg);
 
-                PL1DefaultValue = (decimal)(PowerContext.Settings.PL1DefaultValueI5);
+                PL1DefaultValue = PowerContext.Settings.PL1DefaultValueI5;
 
                 if (isDynamicPl1)
                 {

@@ -208,7 +208,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                     //=== Mode Code ===
                     switch (context.Status)
                     {
-                        case (int)ThrottlingStatus.NoThrottling:
+                        case ThrottlingStatus.NoThrottling:
 
                             // While IR handling is active, the no-throttling path is skipped so it
                             // does not raise PL1 against the IR logic; throttling is still
@@ -221,7 +221,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
                             break;
 
-                        case (int)ThrottlingStatus.Throttling:
+                        case ThrottlingStatus.Throttling:
                             ProcessThrottlingYes(ref context);
                             threadPeriod = PowerContext.Settings.IntervalAlgoShort; // 1sec
                             break;
@@ -372,8 +372,8 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                         // clamped to 75..87.
                         if (/*TGP is 1*/curTGP == 1 && lCurTemp != curTemp)
                         {
-                            lCurTemp = lCurTemp < GpsMaxTemperature ? lCurTemp : (int)GpsMaxTemperature;
-                            lCurTemp = lCurTemp > GpsMinTemperature ? lCurTemp : (int)GpsMinTemperature;
+                            lCurTemp = lCurTemp < GpsMaxTemperature ? lCurTemp : GpsMaxTemperature;
+                            lCurTemp = lCurTemp > GpsMinTemperature ? lCurTemp : GpsMinTemperature;
 
                             SetGpuStatus(0, 0, 1, lCurTemp);
                         }

@@ -207,7 +207,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                         //=== Mode Code ===
                         switch (context.Status)
                         {
-                            case (int)ThrottlingStatus.NoThrottling:
+                            case ThrottlingStatus.NoThrottling:
 
                                 if (!isIRHandled)
                                 {
@@ -217,7 +217,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
                                 break;
 
-                            case (int)ThrottlingStatus.Throttling:
+                            case ThrottlingStatus.Throttling:
                                 ProcessThrottlingYes(ref context);
                                 threadPeriod = PowerContext.Settings.IntervalAlgoShort; // 1sec
                                 break;

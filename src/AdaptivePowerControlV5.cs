@@ -268,7 +268,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                             // If the gaming-mode criteria fail, the value saved for this mode is
                             // replaced with the configured Max-Q PL1. Only the stored value
                             // changes, not the CPU.
-                            lastValuePL1 = Convert.ToDecimal(PowerContext.Settings.NvidiaHeroMaxQPL1);
+                            lastValuePL1 = PowerContext.Settings.NvidiaHeroMaxQPL1;
                         }
 
 
