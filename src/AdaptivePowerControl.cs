@@ -74,7 +74,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                 // is not raised. Status 1 routes the next pass to ProcessThrottlingYes.
                 if (context.CpuPower <= (context.CpuPL1 + (decimal)(PowerContext.Settings.PL1DeltaValue)) && context.IsThrottling)
                 {
-                    context.Status = 1;
+                    context.Status = ThrottlingStatus.Throttling;
                 }
                 else if (context.CpuPower >= context.CpuPL1 * (decimal)(PowerContext.Settings.WorkingRatioPL1))
                 {
@@ -194,11 +194,11 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                 {
                     if (context.Past30secThrottlingCount > PowerContext.Settings.ThrottlingStatusCriteria)
                     {
-                        context.Status = 1;
+                        context.Status = ThrottlingStatus.Throttling;
                     }
                     else
                     {
-                        context.Status = 0;
+                        context.Status = ThrottlingStatus.NoThrottling;
                     }
                 }
             }
@@ -285,7 +285,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
                 // A decrease is considered only while the 30-sample window still reports
                 // throttling.
-                if (context.Status == 1)
+                if (context.Status == ThrottlingStatus.Throttling)
                 {
                     ProcessThrottlingList3s(ref context);
                 }
@@ -420,7 +420,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
                     switch (CurrentContext.Status)
                     {
-                        case 0:
+                        case ThrottlingStatus.NoThrottling:
                             ProcessThrottlingNo(ref CurrentContext);
 
                             // Reset sleep
@@ -428,7 +428,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
                             break;
 
-                        case 1:
+                        case ThrottlingStatus.Throttling:
                             ProcessThrottlingYes(ref CurrentContext);
 
                             // Reset sleep
@@ -519,7 +519,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                     XtuErrorReturnCount++;
                     BgLoggingHelper.Log(string.Format("XTU return 0 {0} times", XtuErrorReturnCount), LoggingLevel.Warn);
 
-                    if (XtuErrorReturnCount >= 20)
+                    if (XtuErrorReturnCount >= XtuErrorReturnMaxCount)
                     {
                         Stop();
                     }

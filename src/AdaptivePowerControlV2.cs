@@ -172,7 +172,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                                 }
                                 else
                                 {
-                                    currentGpuStatus = (context.GpuUsage > 80) ? GpuStatus.PPABOnOnly : GpuStatus.Idle;
+                                    currentGpuStatus = (context.GpuUsage > GpuUsageThreshold) ? GpuStatus.PPABOnOnly : GpuStatus.Idle;
                                 }
                                 break;
                             //Cool mode TGP off, PPAB off

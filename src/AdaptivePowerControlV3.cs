@@ -128,7 +128,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                                 // Below 35 W of CPU power only PPAB is enabled; otherwise TGP and
                                 // PPAB follow whether GPU usage is above 80%.
                                 currentGpuStatus = context.CpuPower < 35 ? GpuStatus.PPABOnOnly
-                                                    : context.GpuUsage > 80 ? GpuStatus.TGPandPPABOn : GpuStatus.TGPandPPABOff;
+                                                    : context.GpuUsage > GpuUsageThreshold ? GpuStatus.TGPandPPABOn : GpuStatus.TGPandPPABOff;
                                 break;
                             case PerformanceMode.Cool:
                                 currentGpuStatus = GpuStatus.TGPandPPABOff;

@@ -92,7 +92,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                             {
                                 XtuErrorReturnCount++;
                                 BgLoggingHelper.Log($"XTU return 0 {XtuErrorReturnCount} times", LoggingLevel.Warn);
-                                if (XtuErrorReturnCount >= 20) { Stop(); }
+                                if (XtuErrorReturnCount >= XtuErrorReturnMaxCount) { Stop(); }
                             }
                             else
                             {
@@ -175,7 +175,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                                     }
                                     else
                                     {
-                                        currentGpuStatus = (context.GpuUsage > 80) ? GpuStatus.PPABOnOnly : GpuStatus.Idle;
+                                        currentGpuStatus = (context.GpuUsage > GpuUsageThreshold) ? GpuStatus.PPABOnOnly : GpuStatus.Idle;
                                     }
                                     break;
                                 //Cool mode TGP off, PPAB off

@@ -93,7 +93,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                                 // Twenty zero readings in a row stop the service. The count is
                                 // raised only on sampling cycles, and any nonzero reading resets
                                 // it to 0.
-                                if (XtuErrorReturnCount >= 20)   //approximately 2 minutes
+                                if (XtuErrorReturnCount >= XtuErrorReturnMaxCount)   //approximately 2 minutes
                                 {
                                     Stop();
                                 }
@@ -133,7 +133,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                         }
                         // The IR sensor is read only when this counter is 0, i.e. one idle cycle
                         // in 30.
-                        _irSensorCounter = (_irSensorCounter + 1) % 30;
+                        _irSensorCounter = (_irSensorCounter + 1) % IrSensorPeriod;
 
                         //fan control
                         if (_lastFanSpeed != PowerContext.Settings.FanTable.Fan_Table_CPU_Fan_Speed_List.FirstOrDefault())
@@ -196,7 +196,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                                         {
                                             currentGpuStatus = GpuStatus.PPABOnOnly;
                                         }
-                                        else if (context.GpuUsage > 80)
+                                        else if (context.GpuUsage > GpuUsageThreshold)
                                         {
                                             currentGpuStatus = GpuStatus.TGPandPPABOn;
                                         }
@@ -244,7 +244,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                         //Check if is throttling
                         switch (context.Status)
                         {
-                            case 0:
+                            case ThrottlingStatus.NoThrottling:
                                 // When there is no throttling, PL1 is not tuned while the IR
                                 // handling holds control. When throttling, it is always tuned.
                                 if (!isIRHandled)
@@ -253,7 +253,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                                     intervalAlgoShort = PowerContext.Settings.IntervalAlgoShort;
                                 }
                                 break;
-                            case 1:
+                            case ThrottlingStatus.Throttling:
                                 ProcessThrottlingYes(ref context);
                                 intervalAlgoShort = PowerContext.Settings.IntervalAlgoShort;
                                 break;
