@@ -281,14 +281,13 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                 {
                     irTemperature = GetIRSensorValue();
 
-                    var lIRTempearture = irTemperature;
                     // Positive means heating since the last sample, e.g. 48 after 45 gives +3.
                     int irGap = irTemperature - lastIrSensorValue;
                     lastIrSensorValue = irTemperature;
 
                     // Entering IR handling needs either the GPS or the PL1 threshold; leaving it
                     // happens only at the release threshold below.
-                    if (lIRTempearture >= PowerContext.Settings.IrGpsThreshold || lIRTempearture >= PowerContext.Settings.IrPl1Threshold)
+                    if (irTemperature >= PowerContext.Settings.IrGpsThreshold || irTemperature >= PowerContext.Settings.IrPl1Threshold)
                     {
                         isIRHandled = true;
                     }
@@ -305,7 +304,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                     DebugLog($"CurrentGpu: [{curPPAB}, {curDB}, {curTGP}, {curTemp}]");
                     decimal lPL1 = context.CpuPL1;
 
-                    if (lIRTempearture >= PowerContext.Settings.IrOverheatThreshold)
+                    if (irTemperature >= PowerContext.Settings.IrOverheatThreshold)
                     {
                         DebugLog("=====IR overheat case:=====");
                         // In Cool and Quiet modes already at the minimum target, overheat raises
@@ -341,7 +340,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                     }
 
                     //=====Tune GPS=====
-                    if (lIRTempearture >= PowerContext.Settings.IrGpsThreshold && lIRTempearture < PowerContext.Settings.IrOverheatThreshold)
+                    if (irTemperature >= PowerContext.Settings.IrGpsThreshold && irTemperature < PowerContext.Settings.IrOverheatThreshold)
                     {
                         DebugLog($"=====IR tune GPS case: irGap {irGap}=====");
 
@@ -381,7 +380,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
 
                     //=====Tune PL1=====
-                    if (irGap > 0 && lIRTempearture >= PowerContext.Settings.IrPl1Threshold && lIRTempearture < PowerContext.Settings.IrOverheatThreshold)
+                    if (irGap > 0 && irTemperature >= PowerContext.Settings.IrPl1Threshold && irTemperature < PowerContext.Settings.IrOverheatThreshold)
                     {
                         DebugLog($"=====PL1 decrease case: irGap {irGap}=====");
                         // Heating cuts PL1 by 5 W per degree, capped at 15 W, e.g. a gap of 2
@@ -389,7 +388,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                         int lPLStep = irGap > 3 ? 15 : (irGap * 5);
                         lPL1 = lPL1 - lPLStep;
                     }
-                    else if (irGap <= 0 && lIRTempearture > PowerContext.Settings.IrReleaseThreshold && lIRTempearture < PowerContext.Settings.IrOverheatThreshold)
+                    else if (irGap <= 0 && irTemperature > PowerContext.Settings.IrReleaseThreshold && irTemperature < PowerContext.Settings.IrOverheatThreshold)
                     {
                         DebugLog($"=====PL1 increase case: irGap {irGap}=====");
                         // Steady or cooling raises PL1 by 1 plus twice the drop, e.g. a gap of -2
@@ -408,7 +407,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
 
                     //=====Back to normal mode=====(it must put to last in IR check)
-                    if (lIRTempearture <= PowerContext.Settings.IrReleaseThreshold)
+                    if (irTemperature <= PowerContext.Settings.IrReleaseThreshold)
                     {
                         DebugLog($"=====IR exit case:=====");
                         if (curTGP != 1 || curTemp != GpsMaxTemperature)

@@ -39,8 +39,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                     SetPerformanceMode();
                     Cross.Logging.BgLoggingHelper.Log("Finish setting initial PL1");
                     //read fan speed mapping table
-                    var tableV10 = GetFanSpeedMappingTable();
-                    fanTable = new SwFanControlTable(tableV10);
+                    fanTable = new SwFanControlTable(GetFanSpeedMappingTable());
 
                     Cross.Logging.BgLoggingHelper.Log("\nStart Dynamic Algo...");
                     AlgoPowerControlDynamic();

@@ -269,8 +269,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
             {
                 try
                 {
-                    XTUClientTuningControl tuning = await XTUTuning.XTUGetControl((uint)id);
-                    control = tuning;
+                    control = await XTUTuning.XTUGetControl((uint)id);
                 }
                 catch (Ixvevo.Bridge.Client.Exceptions.HsaClientException ex)
                 {
@@ -330,8 +329,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
             {
                 try
                 {
-                    XTUClientTuningControl tuning = await XTUTuning.XTUGetControl((uint)id);
-                    control = tuning;
+                    control = await XTUTuning.XTUGetControl((uint)id);
                     success = true;
                 }
                 catch (Ixvevo.Bridge.Client.Exceptions.HsaClientException ex)

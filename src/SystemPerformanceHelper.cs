@@ -83,8 +83,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
 
                             if (isnvidia)
                             {
-                                var percent = await HomeInfoHelper.GetnVidiaGPUUsageAsync();
-                                result = percent;
+                                result = await HomeInfoHelper.GetnVidiaGPUUsageAsync();
                             }
                         }
                         break;
@@ -100,8 +99,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                         }
                     case SystemType.Memory:
                         {
-                            var memoryPercent = await HomeInfoHelper.GetMemoryUsageAsync();
-                            result = memoryPercent;
+                            result = await HomeInfoHelper.GetMemoryUsageAsync();
                         }
                         break;
                 }
