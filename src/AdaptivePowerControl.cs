@@ -137,7 +137,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
         {
             try
             {
-                int lightLoadingCount = 0;
+                int heavyLoadingCount = 0;
 
                 context.GpuUsage = Task.Run(async () => await SystemPerformanceHelper.GetPercentage(MirivoHsaConsts.SystemType.GPU)).Result;
 
@@ -157,18 +157,18 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                     context.GpuList.RemoveAt(0);
                 }
 
-                lightLoadingCount = context.GpuList.FindAll(x => x == 1).Count;
+                heavyLoadingCount = context.GpuList.FindAll(x => x == 1).Count;
 
                 // isGamingMode only changes once the window is full. It is set when exactly
                 // GpuHeavyLoadingCountThreshold (10) samples are heavy and cleared when none are.
                 // Any count in between keeps the previous value.
                 if (context.GpuList.Count >= PowerContext.Settings.GpuSettings.DataLengthCount)
                 {
-                    if (lightLoadingCount == GpuHeavyLoadingCountThreshold)
+                    if (heavyLoadingCount == GpuHeavyLoadingCountThreshold)
                     {
                         isGamingMode = true;
                     }
-                    else if (lightLoadingCount == GpuLightLoadingCountThreshold)
+                    else if (heavyLoadingCount == GpuLightLoadingCountThreshold)
                     {
                         isGamingMode = false;
                     }
@@ -299,7 +299,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
         private void AlgoPowerControlDynamic()
         {
             PowerContext CurrentContext = new PowerContext();
-            int nextSleepSec = PowerContext.Settings.IntervalAlgoShort;
+            int nextSleepMs = PowerContext.Settings.IntervalAlgoShort;
             decimal lastValuePL1 = 0;
             GpuStatus? lastGpuStatus = null;
             string ssid = GetDeviceFeatureHelper.Ssid;
@@ -412,7 +412,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                         DebugLog(string.Format("AlgoPowerControlDynamic(), save to storage (key: {0},{1}), lastValuePL1 = {2}",
                             RegKeyPL1, StorageInfoInstance.Mode.ToString(), lastValuePL1));
                         SetDataToStorage(StorageInfoInstance.Mode, lastValuePL1);
-                        Thread.Sleep(nextSleepSec);
+                        Thread.Sleep(nextSleepMs);
                         continue;
                     }
 
@@ -424,7 +424,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                             ProcessThrottlingNo(ref CurrentContext);
 
                             // Reset sleep
-                            nextSleepSec = PowerContext.Settings.IntervalAlgoShort;
+                            nextSleepMs = PowerContext.Settings.IntervalAlgoShort;
 
                             break;
 
@@ -432,7 +432,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                             ProcessThrottlingYes(ref CurrentContext);
 
                             // Reset sleep
-                            nextSleepSec = PowerContext.Settings.IntervalAlgoShort;
+                            nextSleepMs = PowerContext.Settings.IntervalAlgoShort;
 
                             break;
                     }
@@ -450,7 +450,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                     DebugLog(string.Format("AlgoPowerControlDynamic(), save to storage (key: {0},{1}), lastValuePL1 = {2}",
                         RegKeyPL1, StorageInfoInstance.Mode.ToString(), lastValuePL1));
                     SetDataToStorage(StorageInfoInstance.Mode, lastValuePL1);
-                    Thread.Sleep(nextSleepSec);
+                    Thread.Sleep(nextSleepMs);
                 }
                 catch (Exception ex)
                 {
@@ -709,7 +709,7 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                 {
                     // While heavy, the counter wraps at 30, so the sensor is re-evaluated twice as
                     // often.
-                    _irSensorCounter = (_irSensorCounter + 1) % 30;   // half the nextSleepSec
+                    _irSensorCounter = (_irSensorCounter + 1) % 30;   // half the nextSleepMs
                 }
                 else
                 {

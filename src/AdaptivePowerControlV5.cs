@@ -421,20 +421,20 @@ namespace MIRIVO.Bg.PerformanceControl.Model
                 // Auto mode uses the last slider entry. Otherwise SliderValue indexes the map, and
                 // an out-of-range value throws into the catch below, leaving the IR, fan parameter
                 // and fan mode settings unapplied.
-                SliderMap sliderOptionMapCopy = (storageMap[mode].IsAuto) ?
+                SliderMap sliderOption = (storageMap[mode].IsAuto) ?
                                                  PowerContext.Settings.SliderOptionMap.Last() :
                                                  PowerContext.Settings.SliderOptionMap[storageMap[mode].SliderValue];
-                SetIrParameters(sliderOptionMapCopy.IrOverheatThreshold, sliderOptionMapCopy.IrGpsThreshold,
-                    sliderOptionMapCopy.IrPl1Threshold, sliderOptionMapCopy.IrReleaseThreshold);
+                SetIrParameters(sliderOption.IrOverheatThreshold, sliderOption.IrGpsThreshold,
+                    sliderOption.IrPl1Threshold, sliderOption.IrReleaseThreshold);
 
                 #region AdaptivePowerControlV4 function
-                SetFanParameters(sliderOptionMapCopy);
+                SetFanParameters(sliderOption);
 
                 // The fan mode is set only when CPU info comes from XTU or MSR.
                 if (_cpuInfoFunctions.GetCpuInfoType() == CpuInfoType.XTU ||
                     _cpuInfoFunctions.GetCpuInfoType() == CpuInfoType.MSR)  //do fan, also check CPL issue
                 {
-                    SetFanMode(sliderOptionMapCopy.FanMode);   //when idle, do set here
+                    SetFanMode(sliderOption.FanMode);   //when idle, do set here
                 }
                 #endregion
             }
