@@ -22,7 +22,9 @@ namespace MIRIVO.Cross.CommonLib.AppData
         }
 
         /// <summary>
-        /// Read from the file on every get (defaults while there is none); written on every set.
+        /// Read from the file on every get (defaults while there is none); written on every set, to
+        /// a new file that then replaces the old one, so that a loop stopped mid-write leaves the
+        /// old file whole.
         /// </summary>
         public static Information StorageInfo
         {
@@ -34,7 +36,10 @@ namespace MIRIVO.Cross.CommonLib.AppData
             }
             set
             {
-                File.WriteAllText(StorageFilePath, JsonConvert.SerializeObject(value, Formatting.Indented));
+                string newPath = StorageFilePath + ".new";
+                File.WriteAllText(newPath, JsonConvert.SerializeObject(value, Formatting.Indented));
+                if (File.Exists(StorageFilePath)) { File.Replace(newPath, StorageFilePath, null); }
+                else { File.Move(newPath, StorageFilePath); }
             }
         }
 
