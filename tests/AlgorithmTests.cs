@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -8,8 +7,6 @@ namespace MIRIVO.Bg.PerformanceControl.Tests
 {
     public class AlgorithmTests : DeviceTest
     {
-        private void Storage(string json) => File.WriteAllText(StoragePath, json);
-
         private void ThermalZone(string property, int value)
         {
             ((JObject)Device["wmi"]["Win32_PerfFormattedData_Counters_ThermalZoneInformation"])[property] = value;
@@ -56,8 +53,7 @@ namespace MIRIVO.Bg.PerformanceControl.Tests
 
             Set("bios", "35", new JArray(50));
             Set("msr", "packagePower", 10);
-            Storage("{\"Mode\":\"Quiet\"}");
-            Start();
+            Start(storage: "{\"Mode\":\"Quiet\"}");
             WaitFor(() => Bios(33)[2] == 2); // GpuLock
             Assert.Equal(25m, MsrPL1);
             WaitFor(() => MsrPL1 == 20m);
@@ -67,15 +63,13 @@ namespace MIRIVO.Bg.PerformanceControl.Tests
         public void V1CapsPL1InGamingModeAndOnBatteryDrain()
         {
             Set("homeInfo", "gpuUsage", 90);
-            Storage("{\"Mode\":\"Performance\"}");
-            Start();
+            Start(storage: "{\"Mode\":\"Performance\"}");
             WaitFor(() => MsrPL1 == 35m); // NvidiaHeroMaxQPL1 once ten GPU samples are heavy
             WaitFor(() => Stored()?.Performance.PL1 == 35m);
 
             ((JObject)Device["wmi"]["Win32_VideoController"])["Name"] = "Intel(R) UHD Graphics";
             Set("battery", "lifePercent", 0.5);
-            Storage("{\"Mode\":\"Default\"}");
-            Start();
+            Start(storage: "{\"Mode\":\"Default\"}");
             WaitFor(() => MsrPL1 == 34m); // the next PL1 40 is above NbBatteryDrainPL1 35
         }
 

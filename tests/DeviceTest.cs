@@ -96,11 +96,16 @@ namespace MIRIVO.Bg.PerformanceControl.Tests
 
         /// <summary>
         /// Starts the algorithm of the device's board as Program joins them, with a fast loop, and
-        /// stops the one started before.
+        /// stops the one started before; storage, when given, is written once that one has ended.
         /// </summary>
-        protected PowerControlBase Start(Action<PowerSettings> tune = null)
+        protected PowerControlBase Start(Action<PowerSettings> tune = null, string storage = null)
         {
             _started.ForEach(started => started.Stop());
+            if (storage != null)
+            {
+                Thread.Sleep(100);
+                File.WriteAllText(StoragePath, storage);
+            }
             WriteDevice();
             Platform platform = GetPlatformHelper.SsidToPlatform(GetDeviceFeatureHelper.Ssid);
             PowerControlBase powerControl = PowerControlFactory.Get(platform);

@@ -30,7 +30,7 @@ namespace MIRIVO.Bg.PerformanceControl.Tests
         {
             RunProgram();
             WaitFor(() => Log.Contains("Running Algorithm_V1"));
-            WaitFor(() => Bios(33)[1] == 1); // Default: PPABOnOnly
+            WaitFor(() => Bios(33)[1] == 1 && Stored()?.Default.PL1 == 35m); // Default: PPABOnOnly, its PL1 saved
 
             Send("{\"Mode\":\"Cool\",\"Default\":{\"PL1\":99},\"Cool\":{\"IsAuto\":false,\"SliderValue\":2}}");
             WaitFor(() => Log.Contains("SetSkinTemperature->44"));
